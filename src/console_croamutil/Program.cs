@@ -13,7 +13,7 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices.ComTypes;
 using System.DirectoryServices.AccountManagement;
 
-using croam_util_helper;
+using croam_util_helper_addata;
 
 namespace console_croamutil
 {
@@ -42,7 +42,7 @@ namespace console_croamutil
         static string pwdLastSet;
         static string emailAttr;
 
-        static DateTime pwdLastSetDateTime;
+        public static DateTime pwdLastSetDateTime;
 
         public static ulong dpapiPresentSize = 0;
         public static ulong dpapiAbsentSize = 0;
@@ -175,7 +175,7 @@ namespace console_croamutil
 
             foreach (string s in msPKIAttributeValues)
             {
-                List<AttrReplicationMetaData> myARMDList = croam_util_helper.ad_data_helper.getAttributeReplicationMetaData(distinguishedName, s, hds);
+                List<AttrReplicationMetaData> myARMDList = croam_util_helper_addata.ad_data_helper.getAttributeReplicationMetaData(distinguishedName, s, hds);
 
                 // Attributes with no replication entries are left out of the dictionary, so
                 // callers must use ContainsKey rather than assume both names are present.
@@ -185,7 +185,7 @@ namespace console_croamutil
 
             ObjReplicationMetaDataList = new List<ObjReplicationMetaData>();
             // The empty list created just before is replaced by whatever the helper returns.
-            ObjReplicationMetaDataList = croam_util_helper.ad_data_helper.getObjectReplicationMetaData(distinguishedName, hds);
+            ObjReplicationMetaDataList = croam_util_helper_addata.ad_data_helper.getObjectReplicationMetaData(distinguishedName, hds);
         }
 
         public static void doTheWork(String dc, string user, string domain)
@@ -208,7 +208,7 @@ namespace console_croamutil
                 // previous run in place.
                 if ((global_Principal == null) && (domainToCreate != "") && (userToCreate != ""))
                 {
-                    global_Principal = croam_util_helper.ad_data_helper.getPrincipal(userToCreate, domainToCreate);
+                    global_Principal = croam_util_helper_addata.ad_data_helper.getPrincipal(userToCreate, domainToCreate);
 
                     if (global_Principal != null)
                     {
@@ -390,7 +390,123 @@ namespace console_croamutil
 
                 return (myPrincipal);
             }
+
+            // ======================================================================
+            //  The dll imports to read the replication meta data from the DC bound with DsBind
+            [DllImport("ntdsapi.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+            static extern uint DsReplicaGetInfo2W(IntPtr hDS, int InfoType, string pszObject, IntPtr puuidForSourceDsaObjGuid,
+                string pszAttributeName, string pszValue, uint dwFlags, uint dwEnumerationContext, out IntPtr ppInfo);
+
+            [DllImport("ntdsapi.dll", ExactSpelling = true)]
+            static extern void DsReplicaFreeInfo(int InfoType, IntPtr pInfo);
+
+            const int DS_REPL_INFO_METADATA_2_FOR_OBJ = 9;
+            const int DS_REPL_INFO_METADATA_2_FOR_ATTR_VALUE = 10;
+
+            [StructLayout(LayoutKind.Sequential)]
+            struct DS_REPL_VALUE_META_DATA_2
+            {
+                [MarshalAs(UnmanagedType.LPWStr)] public string pszAttributeName;
+                [MarshalAs(UnmanagedType.LPWStr)] public string pszObjectDn;
+                public uint cbData;
+                public IntPtr pbData;
+                public System.Runtime.InteropServices.ComTypes.FILETIME ftimeDeleted;
+                public System.Runtime.InteropServices.ComTypes.FILETIME ftimeCreated;
+                public uint dwVersion;
+                public System.Runtime.InteropServices.ComTypes.FILETIME ftimeLastOriginatingChange;
+                public Guid uuidLastOriginatingDsaInvocationID;
+                public long usnOriginatingChange;
+                public long usnLocalChange;
+                [MarshalAs(UnmanagedType.LPWStr)] public string pszLastOriginatingDsaDN;
+            }
+
+            [StructLayout(LayoutKind.Sequential)]
+            struct DS_REPL_ATTR_META_DATA_2
+            {
+                [MarshalAs(UnmanagedType.LPWStr)] public string pszAttributeName;
+                public uint dwVersion;
+                public System.Runtime.InteropServices.ComTypes.FILETIME ftimeLastOriginatingChange;
+                public Guid uuidLastOriginatingDsaInvocationID;
+                public long usnOriginatingChange;
+                public long usnLocalChange;
+                [MarshalAs(UnmanagedType.LPWStr)] public string pszLastOriginatingDsaDN;
+            }
+
+            // Converts the entries of a DsReplicaGetInfo2W answer (they follow cNumEntries and a
+            // second DWORD) before the answer is freed; the value meta data comes in pages, the last
+            // of which sets the context to -1. An error code ends the reading, so a first failing
+            // call gives an empty list.
+            static List<R> getReplicaInfo<T, R>(IntPtr hDS, int infoType, string objectDn, string attributeName, Func<T, R> convert)
+            {
+                List<R> entries = new List<R>();
+                uint context = 0;
+                IntPtr info;
+                while (DsReplicaGetInfo2W(hDS, infoType, objectDn, IntPtr.Zero, attributeName, null, 0, context, out info) == 0)
+                {
+                    int count = Marshal.ReadInt32(info);
+                    context = (uint)Marshal.ReadInt32(info, 4);
+                    for (int i = 0; i < count; i++)
+                    {
+                        entries.Add(convert((T)Marshal.PtrToStructure(info + 8 + i * Marshal.SizeOf(typeof(T)), typeof(T))));
+                    }
+                    DsReplicaFreeInfo(infoType, info);
+                    if (infoType != DS_REPL_INFO_METADATA_2_FOR_ATTR_VALUE || context == uint.MaxValue) { break; }
+                }
+                return entries;
+            }
+
+            // Get the replication meta data of every value of a linked attribute, deleted values too
+            public static List<AttrReplicationMetaData> getAttributeReplicationMetaData(string objectDn, string attributeName, IntPtr hDS)
+            {
+                return getReplicaInfo(hDS, DS_REPL_INFO_METADATA_2_FOR_ATTR_VALUE, objectDn, attributeName, (DS_REPL_VALUE_META_DATA_2 value) =>
+                {
+                    AttrReplicationMetaData armd = new AttrReplicationMetaData();
+                    armd.pszAttributeName = value.pszAttributeName;
+                    armd.pszObjectDn = value.pszObjectDn;
+                    armd.cbData = value.cbData;
+                    armd.pbData = new byte[value.cbData];
+                    if (value.cbData > 0) { Marshal.Copy(value.pbData, armd.pbData, 0, (int)value.cbData); }
+                    armd.ftimeDeleted = value.ftimeDeleted;
+                    armd.ftimeCreated = value.ftimeCreated;
+                    armd.dwVersion = value.dwVersion;
+                    armd.ftimeLastOriginatingChange = value.ftimeLastOriginatingChange;
+                    armd.usnOriginatingChange = (ulong)value.usnOriginatingChange;
+                    armd.usnLocalChange = (ulong)value.usnLocalChange;
+                    armd.pszLastOriginatingDsaDN = value.pszLastOriginatingDsaDN;
+                    return armd;
+                });
+            }
+
+            // Get the replication meta data of the object's attributes
+            public static List<ObjReplicationMetaData> getObjectReplicationMetaData(string objectDn, IntPtr hDS)
+            {
+                return getReplicaInfo(hDS, DS_REPL_INFO_METADATA_2_FOR_OBJ, objectDn, null, (DS_REPL_ATTR_META_DATA_2 attribute) =>
+                {
+                    ObjReplicationMetaData ormd = new ObjReplicationMetaData();
+                    ormd.pszAttributeName = attribute.pszAttributeName;
+                    ormd.dwVersion = attribute.dwVersion;
+                    ormd.ftimeLastOriginatingChange = attribute.ftimeLastOriginatingChange;
+                    ormd.usnOriginatingChange = (ulong)attribute.usnOriginatingChange;
+                    ormd.usnLocalChange = (ulong)attribute.usnLocalChange;
+                    ormd.pszLastOriginatingDsaDN = attribute.pszLastOriginatingDsaDN;
+                    return ormd;
+                });
+            }
         }   // end of class ad_data
+
+        // Class to turn a string of hex digits into bytes, two digits a byte
+        public class HexEncoding
+        {
+            public static byte[] GetBytes(string hexString)
+            {
+                byte[] bytes = new byte[hexString.Length / 2];
+                for (int i = 0; i < bytes.Length; i++)
+                {
+                    bytes[i] = Convert.ToByte(hexString.Substring(2 * i, 2), 16);
+                }
+                return bytes;
+            }
+        }
 
         // Class to represent a RoamingCredential
         public class RoamingCredential
