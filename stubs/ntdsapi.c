@@ -40,7 +40,7 @@ typedef struct { uint32_t cNumEntries, dwEnumerationContext; DS_REPL_VALUE_META_
 typedef struct { uint32_t cNumEntries, dwReserved; DS_REPL_ATTR_META_DATA_2 rgMetaData[]; } DS_REPL_OBJ_META_DATA_2;
 
 enum { METADATA_2_FOR_OBJ = 9, METADATA_2_FOR_ATTR_VALUE = 10 };
-enum { ERROR_FILE_NOT_FOUND = 2, ERROR_INVALID_PARAMETER = 87, ERROR_DS_OBJ_NOT_FOUND = 8333 };
+enum { ERROR_INVALID_PARAMETER = 87, ERROR_DS_OBJ_NOT_FOUND = 8333 };
 
 static WCHAR *wide(const char *s)   /* UTF-8 to UTF-16 */
 {
@@ -84,7 +84,7 @@ static char *unbase64(const char *s)
     return out;
 }
 
-/* The values of one attribute of the entry with that DN; their count, or -1 when no entry has it. */
+/* The values of one attribute of the entry with that DN; their count, or -1 when no entry (or no file) has it. */
 static int read_values(const char *dn, const char *name, char ***values)
 {
     const char *path = getenv("CRUTIL_DIRECTORY");
@@ -173,7 +173,7 @@ uint32_t DsReplicaGetInfo2W(void *hDS, int InfoType, const WCHAR *pszObject, voi
     char *dn = narrow(pszObject), **values;
     int count = read_values(dn, InfoType == METADATA_2_FOR_OBJ ? "msDS-ReplAttributeMetaData" : "msDS-ReplValueMetaData", &values);
     free(dn);
-    if (count < 0) return getenv("CRUTIL_DIRECTORY") ? ERROR_DS_OBJ_NOT_FOUND : ERROR_FILE_NOT_FOUND;
+    if (count < 0) return ERROR_DS_OBJ_NOT_FOUND;
 
     if (InfoType == METADATA_2_FOR_OBJ) {
         DS_REPL_OBJ_META_DATA_2 *info = calloc(1, sizeof *info + count * sizeof info->rgMetaData[0]);

@@ -23,7 +23,7 @@ public class CRUtilTests
         File.ReadAllLines(Path.Combine(folder, name), Encoding.Unicode)
             .Select(line => line.Split('\t').Select(value => value.Trim('"')).ToArray()).ToArray();
 
-    static string Utc(int month, int day, int hour, int minute) => new DateTime(2026, month, day, hour, minute, 0).ToString();
+    static string ReportDate(int month, int day, int hour, int minute) => new DateTime(2026, month, day, hour, minute, 0).ToString();
 
     [Fact]
     public void DoTheJobWritesTheFourReportsFromTheDirectory()
@@ -35,7 +35,7 @@ public class CRUtilTests
         Assert.Equal(5, lvrAttributes.Length);
         string[] deleted = lvrAttributes.Single(row => row[1] == "Absent");
         Assert.Equal(new[] { "msPKIAccountCredentials", "TOKEN_FLAG_TOMBSTONE", "TYPE_RSA_KEY" }, new[] { deleted[0], deleted[2], deleted[3] });
-        Assert.Equal(Utc(11, 20, 8, 30), deleted[10]);
+        Assert.Equal(ReportDate(11, 20, 8, 30), deleted[10]);
         Assert.Equal("20731", deleted[7]);
 
         string[][] adAttributes = Report(folder, "UserCredRoamADAttrData.csv");
@@ -50,7 +50,7 @@ public class CRUtilTests
         Assert.Equal("20730", lvrObject[6]);
 
         string[] adObject = Report(folder, "UserCredRoamADObjData.csv")[1];
-        Assert.Equal(new[] { Utc(10, 15, 14, 30), Utc(11, 20, 8, 30), Utc(10, 1, 12, 0) }, adObject.Skip(4));
+        Assert.Equal(new[] { ReportDate(10, 15, 14, 30), ReportDate(11, 20, 8, 30), ReportDate(10, 1, 12, 0) }, adObject.Skip(4));
         Assert.Equal(lvrAttributes.Length - 1, FormCRUtil.currentAttribute.Count);
     }
 
@@ -138,12 +138,14 @@ public class CRUtilTests
     static byte[] Element(int id, byte[] value) =>
         BitConverter.GetBytes(id).Concat(BitConverter.GetBytes(1)).Concat(BitConverter.GetBytes(value.Length)).Concat(value).ToArray();
 
+    static readonly byte[] Der = { 0x30, 0x03, 0x02, 0x01, 0x01 };
+
     static byte[] SerializedCertificate(bool withKey)
     {
         byte[] container = Encoding.Unicode.GetBytes("alice-roaming-key\0");
         byte[] provider = Encoding.Unicode.GetBytes("Microsoft Software Key Storage Provider\0");
         byte[] keyInfo = new[] { 28, 28 + container.Length, 1, 0, 0, 0, 1 }.SelectMany(BitConverter.GetBytes).Concat(container).Concat(provider).ToArray();
-        byte[] certificate = Element(32, new byte[] { 0x30, 0x03, 0x02, 0x01, 0x01 });
+        byte[] certificate = Element(32, Der);
         return withKey ? Element(2, keyInfo).Concat(certificate).ToArray() : certificate;
     }
 
@@ -157,7 +159,7 @@ public class CRUtilTests
     public void GetTokenPropertyIsEmptyWithoutAKeyOrASerializedCertificate()
     {
         Assert.Equal("", TokenProperty.GetTokenProperty(SerializedCertificate(false), "TYPE_MY_STORE"));
-        Assert.Equal("", TokenProperty.GetTokenProperty(new byte[] { 0x30, 0x03, 0x02, 0x01, 0x01 }, "TYPE_MY_STORE"));
+        Assert.Equal("", TokenProperty.GetTokenProperty(Der, "TYPE_MY_STORE"));
     }
 
     [Fact]
