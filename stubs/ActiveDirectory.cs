@@ -14,7 +14,7 @@ namespace System.DirectoryServices.ActiveDirectory
         public DirectoryContext(DirectoryContextType contextType, string name) { }
     }
 
-    public class Domain
+    public class Domain : IDisposable
     {
         public string Name { get; private set; }
 
@@ -22,6 +22,8 @@ namespace System.DirectoryServices.ActiveDirectory
         {
             return new Domain { Name = DirectoryFile.DomainName(DirectoryFile.Read()) };
         }
+
+        public void Dispose() { }
     }
 
     public class Forest

@@ -29,8 +29,11 @@ public class CRUtilTests
     public void DoTheJobWritesTheFourReportsFromTheDirectory()
     {
         string folder = NewFolder();
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a report");
         PKIADClass.DoTheJob(Dc, folder, "aroamer", Domain);
 
+        Assert.Equal("not a report", File.ReadAllText(Path.Combine(folder, "notes.txt")));
         string[][] lvrAttributes = Report(folder, "UserCredRoamLVRAttrData.csv");
         Assert.Equal(5, lvrAttributes.Length);
         string[] deleted = lvrAttributes.Single(row => row[1] == "Absent");

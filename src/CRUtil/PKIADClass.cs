@@ -44,12 +44,17 @@ namespace CRUtil
 
             // prepare to get new data
             datapath = Apppath;
-            // remove data folder structure if it exists
+            // remove earlier reports if the folder exists
             try
             {
-                // Recursive delete removes any earlier reports; a file held open elsewhere makes
-                // this throw and stops the run before new data is written.
-                Directory.Delete(datapath, true);
+                // Only the four earlier reports are deleted, never the folder or other files in it;
+                // a report held open elsewhere makes this throw and stops the run before new data
+                // is written.
+                foreach (string report in new string[] { "UserCredRoamLVRAttrData.csv", "UserCredRoamLVRObjData.csv",
+                                                         "UserCredRoamADAttrData.csv", "UserCredRoamADObjData.csv" })
+                {
+                    File.Delete(datapath + @"\" + report);
+                }
             }
             catch (Exception eNoDir)
             {
@@ -69,7 +74,7 @@ namespace CRUtil
             try
             {
                 // Runs on every success path, so the report writers can assume the folder exists
-                // and is empty.
+                // and holds no earlier report.
                 Directory.CreateDirectory(datapath.ToString());
             }
             catch (Exception e)
@@ -102,6 +107,7 @@ namespace CRUtil
                 TargetDC.dcForest = dcd.Forest.ToString();
                 dcSelected = dcd.Name;
             }
+            d.Dispose();
         }
         static bool LdapOK (string ldapserver, string port)
         {
@@ -127,6 +133,7 @@ namespace CRUtil
             }
             catch (LdapException e)
             {
+                connection.Dispose();
                 MessageBox.Show("Error with ldap server " + ldapserver + 
                                 "\nPlease verify availilbility of selected domain controller." + e.ToString());
                 return false;
@@ -151,13 +158,13 @@ namespace CRUtil
                 GetDC();
             }
 
-            // The folder is wiped and recreated only after a DC is chosen, so a failed LDAP check
+            // Earlier reports are deleted only after a DC is chosen, so a failed LDAP check
             // or DC lookup leaves the previous reports untouched.
             if (!setGlobalVariables()) { return; }
             try
             {
                 // Any failure while collecting data ends the run before any report file is
-                // written, so the emptied folder stays empty.
+                // written, so the folder holds no report.
                 getUserData();
             }
             catch (Exception e)
