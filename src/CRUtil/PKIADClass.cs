@@ -39,7 +39,7 @@ namespace CRUtil
             CredRoamADDataClass  adData  = new CredRoamADDataClass(dcSelected, crUserName, crDomainName);
         }
 
-        public static bool setGlobalVariables()
+        public static bool prepareDataFolder()
         {
 
             // prepare to get new data
@@ -91,13 +91,11 @@ namespace CRUtil
         static void GetDC()
         {
 
-            DomainController dcd = null;
-            Domain d;
-            d = Domain.GetCurrentDomain();
+            Domain d = Domain.GetCurrentDomain();
 
             // The DomainController is disposed when the block ends, so only the copied strings in
             // TargetDC and dcSelected stay usable.
-            using (dcd = DomainController.FindOne(new DirectoryContext(
+            using (DomainController dcd = DomainController.FindOne(new DirectoryContext(
                                                 DirectoryContextType.Domain,
                                                 d.Name)))
             {
@@ -112,10 +110,6 @@ namespace CRUtil
         static bool LdapOK (string ldapserver, string port)
         {
             var connection = new LdapConnection(new LdapDirectoryIdentifier(ldapserver + ":" + port));
-            // Days, hours, minutes, seconds: one minute and one second (61 s) before the bind
-            // gives up.
-            TimeSpan t = new TimeSpan(0, 0, 1, 1);
-
             try
             {
                 // An anonymous bind with AutoBind off only proves the server answers LDAP on the
@@ -123,7 +117,9 @@ namespace CRUtil
                 connection.AuthType = AuthType.Anonymous;
                 connection.AutoBind = false;
                 
-                connection.Timeout = t;
+                // Days, hours, minutes, seconds: one minute and one second (61 s) before the bind
+                // gives up.
+                connection.Timeout = new TimeSpan(0, 0, 1, 1);
                 
                 // Reaching this line means the server replied within the timeout; a failure
                 // surfaces as LdapException.
@@ -160,7 +156,7 @@ namespace CRUtil
 
             // Earlier reports are deleted only after a DC is chosen, so a failed LDAP check
             // or DC lookup leaves the previous reports untouched.
-            if (!setGlobalVariables()) { return; }
+            if (!prepareDataFolder()) { return; }
             try
             {
                 // Any failure while collecting data ends the run before any report file is
@@ -186,7 +182,7 @@ namespace CRUtil
             fsreport = new FileStream(Apppath.ToString() + @"\UserCredRoamLVRAttrData.csv", FileMode.Create);
             // Encoding.Unicode writes UTF-16 little-endian with a byte order mark; readers of
             // these files must expect that.
-            StreamWriter sr = new StreamWriter(fsreport, System.Text.Encoding.Unicode);
+            StreamWriter sr = new StreamWriter(fsreport, Encoding.Unicode);
             string currentEntry = "";
             string tempEntry = "";
 
@@ -206,7 +202,6 @@ namespace CRUtil
                 string tokenCertIssuer = tokenparse[1];
                 string tokenCertTemplate = tokenparse[2];
 
-                tempEntry = "";
                 tempEntry =         "\"" + currentItem.DataType + "\"\t\"" +
                                         currentItem.AD_Status + "\"\t\"" +
                                         currentItem.DIMS_Roaming_Status + "\"\t\"" +
@@ -246,7 +241,6 @@ namespace CRUtil
 
             foreach (CredRoamLVRDataClass.CObjReplMetaData currentItem in FormCRUtil.currentObject)
             {
-                tempEntry = "";
                 tempEntry = "\"" + currentItem.DataType + "\"\t\"" +
                     currentItem.UserName + "\"\t\"" +
                     currentItem.UserEmailAddresses + "\"\t\"" +
@@ -281,7 +275,6 @@ namespace CRUtil
                 string tokenCertIssuer   = tokenparse[1];
                 string tokenCertTemplate = tokenparse[2];
 
-                tempEntry = "";
                 tempEntry = "\"" + currentItem.DataType + "\"\t\"" +
                                       currentItem.DIMS_Roaming_Status + "\"\t\"" +
                                       currentItem.Token_Type + "\"\t\"" +
@@ -312,7 +305,6 @@ namespace CRUtil
 
             foreach (CredRoamADDataClass.CObjADData currentItem in FormCRUtil.currentADObject)
             {
-                tempEntry = "";
                 tempEntry = "\"" + currentItem.DataType + "\"\t\"" +
                                       currentItem.UserName + "\"\t\"" +
                                       currentItem.UserEmailAddresses + "\"\t\"" +
@@ -333,7 +325,7 @@ namespace CRUtil
         /// </summary>
         static string[] ParseToken4Cert(string tokentype, byte[] tokendata)
         {
-            string tokenCertKeyOID = "";
+            string tokenCertTemplate = "";
             string tokenCertIssuer = "";
             string tokenCertSubject = "";
 
@@ -346,8 +338,8 @@ namespace CRUtil
                     X509Certificate2 newCert = new X509Certificate2(tokendata);
                     if (newCert != null)
                     {
-                        tokenCertKeyOID = "not applicable";
-                        string tempKeyOID = "not applicable";
+                        tokenCertTemplate = "not applicable";
+                        string templateValue = "not applicable";
                         tokenCertIssuer = newCert.Issuer;
                         // An issuer equal to the subject is reported as "self signed" rather than
                         // repeating the name.
@@ -357,19 +349,19 @@ namespace CRUtil
                         }
                         tokenCertSubject = newCert.Subject;
 
-                        foreach (X509Extension enumerateOIDs in newCert.Extensions)
+                        foreach (X509Extension extension in newCert.Extensions)
                         {
 
                             // If both listed extensions are present, the one enumerated last wins,
-                            // since each match overwrites tempKeyOID.
-                            if (enumerateOIDs.Oid.Value == "1.3.6.1.4.1.311.20.2" ||
-                                enumerateOIDs.Oid.Value == "1.3.6.1.4.1.311.21.7")
+                            // since each match overwrites templateValue.
+                            if (extension.Oid.Value == "1.3.6.1.4.1.311.20.2" ||
+                                extension.Oid.Value == "1.3.6.1.4.1.311.21.7")
                             {
-                                tempKeyOID = enumerateOIDs.Format(false);
+                                templateValue = extension.Format(false);
                             }
                         }
                         // Stays "not applicable" when neither listed extension is present.
-                        tokenCertKeyOID = tempKeyOID;
+                        tokenCertTemplate = templateValue;
                     }
                 }
                 catch (Exception e)
@@ -380,8 +372,7 @@ namespace CRUtil
                 }
                 // Order matches the callers' use: subject, issuer, then the extension value
                 // written to the Cert_Template column.
-                string[] certRes = new string[] { tokenCertSubject, tokenCertIssuer, tokenCertKeyOID };
-                return certRes;
+                return new string[] { tokenCertSubject, tokenCertIssuer, tokenCertTemplate };
             }
             // nonmy credential
             return new string[] { "not applicable","not applicable", "not applicable" };

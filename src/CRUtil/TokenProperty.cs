@@ -8,8 +8,8 @@ namespace CRUtil
         //GetKeyName properties for token based certificates
         public static string GetTokenProperty(byte[] tokendata, string tokentype)
         {
-            IntPtr convertcert = System.IntPtr.Zero;
-            IntPtr result = System.IntPtr.Zero;
+            IntPtr convertcert = IntPtr.Zero;
+            IntPtr result = IntPtr.Zero;
             string container = string.Empty;
 
             Win32.CRYPTOAPI_BLOB certblob;
