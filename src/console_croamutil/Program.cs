@@ -63,11 +63,11 @@ namespace console_croamutil
         {
             // Base scope reads only the principal's own object, so the collection holds at most
             // one entry; an empty result means the filter did not match that object.
-            SearchRequest getUserData = new SearchRequest(global_Principal.DistinguishedName, "(objectclass=user)", System.DirectoryServices.Protocols.SearchScope.Base, attributeList);
+            SearchRequest userDataRequest = new SearchRequest(global_Principal.DistinguishedName, "(objectclass=user)", System.DirectoryServices.Protocols.SearchScope.Base, attributeList);
             // A new connection is opened per call and never disposed; the request is sent to the
             // DC in dcToUse, so doTheWork must set it first.
             LdapConnection myLdapConnection = new LdapConnection(dcToUse);
-            SearchResponse myUserAttributeData = (SearchResponse)myLdapConnection.SendRequest(getUserData);
+            SearchResponse myUserAttributeData = (SearchResponse)myLdapConnection.SendRequest(userDataRequest);
             return myUserAttributeData.Entries;
         }
 
@@ -119,13 +119,13 @@ namespace console_croamutil
                 {
                     // pwdLastSet comes back over LDAP as a decimal string, which Convert.ToInt64
                     // parses; only the first value is read.
-                    long dateValueadtoint2 = Convert.ToInt64(entry.Attributes[pwdLastSet][0]);
+                    long pwdLastSetValue = Convert.ToInt64(entry.Attributes[pwdLastSet][0]);
 
                     // getDateTimeFromFileTime of a zeroed FILETIME is the FILETIME epoch
                     // (1601-01-01 UTC), so adding the raw pwdLastSet value as ticks gives the UTC
                     // time it counts from that epoch. A value of 0 (password must change) yields
                     // that epoch itself.
-                    pwdLastSetDateTime = new DateTime(datetime_helper.getDateTimeFromFileTime(new System.Runtime.InteropServices.ComTypes.FILETIME()).Ticks + dateValueadtoint2, DateTimeKind.Utc);
+                    pwdLastSetDateTime = new DateTime(datetime_helper.getDateTimeFromFileTime(new System.Runtime.InteropServices.ComTypes.FILETIME()).Ticks + pwdLastSetValue, DateTimeKind.Utc);
                 }
 
                 // RoamingTimeStamp
@@ -183,20 +183,12 @@ namespace console_croamutil
                     { AttrReplicationMetaDataDictionary.Add(s, myARMDList); }
             }
 
-            ObjReplicationMetaDataList = new List<ObjReplicationMetaData>();
-            // The empty list created just before is replaced by whatever the helper returns.
             ObjReplicationMetaDataList = croam_util_helper_addata.ad_data_helper.getObjectReplicationMetaData(distinguishedName, hds);
         }
 
         public static void doTheWork(String dc, string user, string domain)
         {
-            string domainToCreate = "";
-            string userToCreate = "";
-
             dcToUse = dc;
-            userToCreate = user;
-            domainToCreate = domain;
-        
             domainToUse = domain;
 
             try
@@ -206,9 +198,9 @@ namespace console_croamutil
                 global_Principal = null;
                 // An empty user or domain skips the lookup silently, leaving all results from the
                 // previous run in place.
-                if ((global_Principal == null) && (domainToCreate != "") && (userToCreate != ""))
+                if ((global_Principal == null) && (domain != "") && (user != ""))
                 {
-                    global_Principal = croam_util_helper_addata.ad_data_helper.getPrincipal(userToCreate, domainToCreate);
+                    global_Principal = croam_util_helper_addata.ad_data_helper.getPrincipal(user, domain);
 
                     if (global_Principal != null)
                     {
@@ -364,9 +356,9 @@ namespace console_croamutil
             {
                 // Unlike Program.getAttributeData, this searches the subtree below userDN, so it
                 // can return more than one entry.
-                SearchRequest getUserData = new SearchRequest(userDN, "(objectclass=user)", System.DirectoryServices.Protocols.SearchScope.Subtree, attributeList);
+                SearchRequest userDataRequest = new SearchRequest(userDN, "(objectclass=user)", System.DirectoryServices.Protocols.SearchScope.Subtree, attributeList);
                 LdapConnection myLdapConnection = new LdapConnection(dcToUse);
-                SearchResponse myUserAttributeData = (SearchResponse)myLdapConnection.SendRequest(getUserData);
+                SearchResponse myUserAttributeData = (SearchResponse)myLdapConnection.SendRequest(userDataRequest);
                 return myUserAttributeData.Entries;
             }
 
@@ -554,13 +546,13 @@ namespace console_croamutil
                 id = System.Text.Encoding.ASCII.GetString(binaryvalueBytes, 3, 92);
 
                 // FromFileTime converts to local time, unlike the UTC helpers above.
-                tokendatetime = DateTime.FromFileTime(BitConverter.ToInt64(binaryvalueBytes, 96));
+                tokendatetime = DateTime.FromFileTime(BitConverter.ToInt64(binaryvalueBytes, id_size));
 
                 // The flags are read as a 4-byte integer at offset 104, which covers both
                 // flag_size and extra_size; extra itself is never filled in.
                 flags = (ROAMING_TOKEN_FLAG)BitConverter.ToInt32(binaryvalueBytes, 104);
 
-                tokenhash = BitConverter.ToString(binaryvalueBytes, 108, 20);
+                tokenhash = BitConverter.ToString(binaryvalueBytes, 108, tokenhash_size);
 
                 // tokensize comes from the data itself; if it is negative or runs past the end of
                 // the array, the allocation or Array.Copy throws.
